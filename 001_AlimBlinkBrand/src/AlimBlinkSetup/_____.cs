@@ -45,6 +45,11 @@ namespace AlimBlinkSetup {
         void SetPath([MarshalAs(UnmanagedType.LPWStr)] string file);
     }
 
+    [ComImport]
+    [Guid("00021401-0000-0000-C000-000000000046")]
+    internal class ShellLink {
+    }
+
     /// <summary>
     /// Per-user install: every path is under the user profile and every key under
     /// HKEY_CURRENT_USER, so no elevation is needed.
