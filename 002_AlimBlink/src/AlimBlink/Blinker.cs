@@ -239,7 +239,13 @@ namespace AlimBlink
         private void Clear()
         {
             timer.Stop();
-            foreach (GlowWindow window in windows) window.Dispose();
+            foreach (GlowWindow window in windows)
+            {
+                // Mono's WinForms takes every window it destroys for a control's and throws for a
+                // bare NativeWindow. The strip is never shown there, so it is left as it is.
+                try { window.Dispose(); }
+                catch (InvalidCastException) { }
+            }
             windows.Clear();
         }
     }

@@ -79,6 +79,7 @@ namespace AlimBlink
             p.Y = area.Y;
             p.Width = area.Width;
             p.Height = area.Height;
+            p.Caption = "";
             CreateHandle(p);
 
             IntPtr screen = GetDC(IntPtr.Zero);
