@@ -62,6 +62,12 @@ BOOL DeleteDC(void *dc) { return 1; }
 
 /* ---- user32: the windows on screen ------------------------------------------------------- */
 
+static int parse_window(const char *line, WINDOW *window)
+{
+    return sscanf(line, "%255s %u %d %d %x", window->class_name, &window->pid,
+                  &window->width, &window->height, &window->ex_style) == 5;
+}
+
 /* Reads line number `handle` of the STUB_WINDOWS file; 0 when there is no such window. */
 static int read_window(intptr_t handle, WINDOW *window)
 {
@@ -73,8 +79,7 @@ static int read_window(intptr_t handle, WINDOW *window)
     if (!file) return 0;
     while (fgets(line, sizeof line, file)) {
         if (++number != handle) continue;
-        found = sscanf(line, "%255s %u %d %d %x", window->class_name, &window->pid,
-                       &window->width, &window->height, &window->ex_style) == 5;
+        found = parse_window(line, window);
         break;
     }
     fclose(file);
@@ -86,13 +91,14 @@ BOOL EnumWindows(ENUMPROC callback, void *param)
     const char *path = getenv("STUB_WINDOWS");
     FILE *file = path ? fopen(path, "r") : NULL;
     char line[512];
-    intptr_t count = 0, handle;
+    intptr_t handle = 0;
     WINDOW window;
     if (!file) return 1;
-    while (fgets(line, sizeof line, file)) count++;
+    while (fgets(line, sizeof line, file)) {
+        handle++;
+        if (parse_window(line, &window) && !callback((void *)handle, param)) break;
+    }
     fclose(file);
-    for (handle = 1; handle <= count; handle++)
-        if (read_window(handle, &window) && !callback((void *)handle, param)) break;
     return 1;
 }
 
