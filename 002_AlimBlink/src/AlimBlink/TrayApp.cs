@@ -35,6 +35,7 @@ namespace AlimBlink
         bool polling;
         bool accessWarned;
         string lastError = "";
+        string lastPopupError = "";
         bool balloonOpensAccess;
 
         readonly ToolStripMenuItem enabledItem = new ToolStripMenuItem("알림 감지 켜기");
@@ -228,7 +229,7 @@ namespace AlimBlink
                 // Save only when the recent list changed.
                 if (changed) settings.Save();
                 // A successful poll clears the last error, so a recurring problem gets logged
-                // again. lastError is shared with FastTick.
+                // again. FastTick keeps its own, so this does not log its errors again.
                 lastError = "";
             }
             catch (Exception ex)
@@ -279,9 +280,9 @@ namespace AlimBlink
             }
             catch (Exception ex)
             {
-                if (ex.Message != lastError)
+                if (ex.Message != lastPopupError)
                 {
-                    lastError = ex.Message;
+                    lastPopupError = ex.Message;
                     Log.Write("알림창 확인 문제: " + ex.Message);
                 }
             }
