@@ -116,8 +116,9 @@ namespace AlimBlinkSetup {
             using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("app.exe"))
             using (FileStream output = new FileStream(AppExe, FileMode.Create, FileAccess.Write))
                 resource.CopyTo(output);
-            // 제거 기능은 이 설치관리자가 맡습니다.
-            File.Copy(WinForms.Application.ExecutablePath, RemoveExe, true);
+            // 제거 기능은 이 설치관리자가 맡습니다. 설치된 제거기에서 실행됐다면 이미 제자리에 있습니다.
+            if (!string.Equals(WinForms.Application.ExecutablePath, RemoveExe, StringComparison.OrdinalIgnoreCase))
+                File.Copy(WinForms.Application.ExecutablePath, RemoveExe, true);
 
             // The Start menu shortcut is always made. Only the desktop one follows the option.
             CreateLink(StartLink, AppExe);
