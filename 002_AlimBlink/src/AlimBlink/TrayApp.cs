@@ -229,7 +229,7 @@ namespace AlimBlink
                 // Save only when the recent list changed.
                 if (changed) settings.Save();
                 // A successful poll clears the last error, so a recurring problem gets logged
-                // again. FastTick keeps its own, so this does not log its errors again.
+                // again. FastTick keeps its own last error, which this leaves alone.
                 lastError = "";
             }
             catch (Exception ex)
