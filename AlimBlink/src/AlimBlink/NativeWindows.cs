@@ -6,7 +6,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
-using AlimBlink;
 
 namespace AlimBlink
 {
@@ -163,11 +162,11 @@ namespace AlimBlink
             // WS_EX_LAYERED | WS_EX_TOOLWINDOW | WS_EX_TOPMOST
             new Shape {
                 App = "카카오톡", Label = "카톡", Process = "KakaoTalk", Window = "EVA_Window_Dblclk",
-                Style = 0x80088, MinHeight = 0, MaxHeight = 320 },
+                Style = Layered | TopTool, MinHeight = 0, MaxHeight = 320 },
             // WS_EX_TOPMOST | WS_EX_TOOLWINDOW
             new Shape {
                 App = "Microsoft Teams", Label = "팀즈", Process = "ms-teams", Window = "TeamsWebView",
-                Style = 0x88, MinHeight = 60, MaxHeight = 400 },
+                Style = TopTool, MinHeight = 60, MaxHeight = 400 },
         };
 
         private const int TopTool = 0x00000088;   // WS_EX_TOPMOST | WS_EX_TOOLWINDOW

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Web.Script.Serialization;
-using AlimBlink;
 
 namespace AlimBlink
 {
