@@ -66,8 +66,8 @@ namespace AlimBlink
             ElementHost.EnableModelessKeyboardInterop(window);
 
             Find<System.Windows.Controls.Image>("BrandLogo").Source = AlimBlinkBrand.Brand.Logo();
-            Find<TextBlock>("BrandLine").Text = "버전 0.9.8  ·  업데이트 2026-11-30 17:50  ·  제작자 soltato";
-            Find<TextBlock>("StageBadge").Text = "테스트 버전";
+            Find<TextBlock>("BrandLine").Text = AlimBlinkBrand.Brand.UpdatedLine;
+            Find<TextBlock>("StageBadge").Text = AlimBlinkBrand.Brand.Stage;
 
             Wire();
             Rebuild(null);

@@ -131,8 +131,8 @@ namespace AlimBlinkSetup {
             }
             using (RegistryKey entry = Registry.CurrentUser.CreateSubKey(UninstallKey)) {
                 entry.SetValue("DisplayName", "알림깜빡이 (테스트 버전)");
-                entry.SetValue("DisplayVersion", "0.9.8");
-                entry.SetValue("Publisher", "SELRORA");
+                entry.SetValue("DisplayVersion", Brand.Version);
+                entry.SetValue("Publisher", Brand.Company);
                 entry.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
                 entry.SetValue("DisplayIcon", AppExe);
                 entry.SetValue("InstallLocation", Folder);
