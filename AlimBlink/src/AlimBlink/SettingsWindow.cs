@@ -157,7 +157,7 @@ namespace AlimBlink
 
             Find<Button>("DeleteButton").Visibility = Shows(app);
             Find<StackPanel>("NamePanel").Visibility = Shows(app);
-            Find<StackPanel>("ColorPanel").Visibility = Shows(global == false);
+            Find<StackPanel>("ColorPanel").Visibility = Shows(!global);
             Find<Border>("ModePanel").Visibility = Shows(!global);
             if (app) Find<TextBox>("NameBox").Text = current.Rule.App;
 
@@ -416,12 +416,11 @@ namespace AlimBlink
             foreach (string app in recent())
             {
                 if (settings.Rules.Exists(delegate(Rule r) { return String.Equals(r.App, app, StringComparison.OrdinalIgnoreCase); })) continue;
-                string name = app;
-                ListBoxItem item = new ListBoxItem { Content = name, Style = (Style)window.FindResource("Row") };
-                item.PreviewMouseLeftButtonUp += delegate { Add(name); };
+                ListBoxItem item = new ListBoxItem { Content = app, Style = (Style)window.FindResource("Row") };
+                item.PreviewMouseLeftButtonUp += delegate { Add(app); };
                 item.KeyDown += delegate(object o, KeyEventArgs e)
                 {
-                    if (e.Key == Key.Return) { Add(name); e.Handled = true; }
+                    if (e.Key == Key.Return) { Add(app); e.Handled = true; }
                 };
                 box.Items.Add(item);
             }
