@@ -20,7 +20,7 @@ using WinForms = System.Windows.Forms;
 
 namespace AlimBlinkSetup {
     // 셸 바로가기(.lnk)를 만들기 위한 COM 인터페이스 정의.
-    // DLL(Dll_Import) 없이 Windows가 제공하는 ShellLink 기능을 사용합니다.
+    // DLL(DllImport) 없이 Windows가 제공하는 ShellLink 기능을 사용합니다.
     [ComImport]
     [Guid("000214F9-0000-0000-C000-000000000046")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -86,7 +86,7 @@ namespace AlimBlinkSetup {
         }
 
         static void CreateLink(string linkPath, string target) {
-            IShellLinkW link = (IShellLinkW)(new ShellLink());
+            IShellLinkW link = (IShellLinkW)new ShellLink();
             link.SetPath(target);
             // The working directory is the target's own folder, so the app starts there when
             // launched from the shortcut.
