@@ -187,15 +187,15 @@ namespace AlimBlink
             polling = true;
             try
             {
-                var kind = listener.GetAccessStatus();
-                if (kind != Windows.UI.Notifications.Management.UserNotificationListenerAccessStatus.Allowed)
+                var access = listener.GetAccessStatus();
+                if (access != Windows.UI.Notifications.Management.UserNotificationListenerAccessStatus.Allowed)
                 {
                     // Warns once per stretch of denied access. The reset below lets a later denial
                     // warn again.
                     if (!accessWarned)
                     {
                         accessWarned = true;
-                        Log.Write("알림 접근이 허용되지 않음: " + kind);
+                        Log.Write("알림 접근이 허용되지 않음: " + access);
                         Balloon("윈도우 알림 접근이 꺼져 있습니다. 여기를 눌러 설정에서 켜 주세요.", true);
                     }
                     return;
