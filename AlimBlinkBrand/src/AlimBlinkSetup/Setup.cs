@@ -62,6 +62,7 @@ namespace AlimBlinkSetup {
         public static string Folder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs\\알림깜빡이"); } }
         public static string AppExe { get { return Path.Combine(Folder, "알림깜빡이.exe"); } }
         static string RemoveExe { get { return Path.Combine(Folder, "알림깜빡이_제거.exe"); } }
+        static bool RunsAsRemover { get { return string.Equals(WinForms.Application.ExecutablePath, RemoveExe, StringComparison.OrdinalIgnoreCase); } }
         static string StartLink { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "알림깜빡이.lnk"); } }
         static string DesktopLink { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "알림깜빡이.lnk"); } }
 
@@ -117,7 +118,7 @@ namespace AlimBlinkSetup {
             using (FileStream output = new FileStream(AppExe, FileMode.Create, FileAccess.Write))
                 resource.CopyTo(output);
             // 제거 기능은 이 설치관리자가 맡습니다. 설치된 제거기에서 실행됐다면 이미 제자리에 있습니다.
-            if (!string.Equals(WinForms.Application.ExecutablePath, RemoveExe, StringComparison.OrdinalIgnoreCase))
+            if (!RunsAsRemover)
                 File.Copy(WinForms.Application.ExecutablePath, RemoveExe, true);
 
             // The Start menu shortcut is always made. Only the desktop one follows the option.
@@ -165,7 +166,7 @@ namespace AlimBlinkSetup {
         public static void RemoveSelfLater() {
             // A running executable cannot delete itself, so only the copy running from the
             // installed remover path needs the delayed route.
-            if (!string.Equals(WinForms.Application.ExecutablePath, RemoveExe, StringComparison.OrdinalIgnoreCase)) {
+            if (!RunsAsRemover) {
                 // 다른 곳에서 실행됐다면 제거기와 빈 폴더를 바로 지웁니다.
                 if (File.Exists(RemoveExe)) File.Delete(RemoveExe);
                 // Only an empty folder is removed, so anything else left there keeps the folder.
